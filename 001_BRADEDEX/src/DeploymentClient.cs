@@ -178,7 +178,7 @@ namespace BRADEDEX
 				try
 				{
 					string fullBase = Path.GetFullPath(baseDirectory.TrimEnd('\\', '/') + "\\");
-					string fullPath = Path.GetFullPath(path).TrimEnd('\\', '/') + "\\";
+					string fullPath = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 					return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
 				}
 				catch (Exception)

@@ -99,17 +99,17 @@ namespace BRADEDEX.M1
                                 ref DeviceInterfaceData,
                                 pDeviceInterfaceDetailData, lenDeviceDetail, ref lenDeviceDetail, pDevData);
 
-                            IntPtr vDevData = new IntPtr(pDevData.ToInt32());
-                            Marshal.FreeHGlobal(pDevData);
-                            pDevData = IntPtr.Zero;
+                            IntPtr vDevData = new IntPtr(pDevData.ToInt64());
 
                             SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
 
                             devdata = (SP_DEVINFO_DATA)Marshal.PtrToStructure(
                                 vDevData, typeof(SP_DEVINFO_DATA));
+                            Marshal.FreeHGlobal(pDevData);
+                            pDevData = IntPtr.Zero;
                             
                             // The device path starts right after the 4-byte cbSize field.
-                            string strDevicePath = Marshal.PtrToStringAuto(new IntPtr(pDeviceInterfaceDetailData.ToInt32() + 4));
+                            string strDevicePath = Marshal.PtrToStringAuto(new IntPtr(pDeviceInterfaceDetailData.ToInt64() + 4));
                             Marshal.FreeHGlobal(pDeviceInterfaceDetailData);
                             pDeviceInterfaceDetailData = IntPtr.Zero;
 
