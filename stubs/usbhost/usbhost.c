@@ -54,14 +54,15 @@ static void scan_devices(device_list *list)
     qsort(list->names, list->count, NAME_LEN, compare_names);
 }
 
+/* whether the device's folder is one that scan_devices lists */
 static int device_present(const char *serial)
 {
-    device_list list;
-    scan_devices(&list);
-    for (int i = 0; i < list.count; i++)
-        if (strcmp(list.names[i], serial) == 0)
-            return 1;
-    return 0;
+    const char *root = getenv("M1_DEVICES");
+    char path[2 * NAME_LEN];
+    struct stat st;
+
+    snprintf(path, sizeof path, "%s/%s", root ? root : "", serial);
+    return root && serial[0] && serial[0] != '.' && !strchr(serial, '/') && stat(path, &st) == 0 && S_ISDIR(st.st_mode);
 }
 
 static void device_path(const char *serial, char *path, size_t size)
