@@ -67,9 +67,20 @@ namespace BRADEDEX.Tests
 
             client.UpdateAsync(false);
             Assert.True(complete.WaitOne(30000));
-            Assert.Equal(new[] { "update M1_Firmware.zip", "download M1_Firmware.zip", "100%" }, events.Distinct());
+            Assert.Equal(new[] { "update M1_Firmware.zip", "download M1_Firmware.zip", "100%" }, events);
             Assert.Equal("package", File.ReadAllText(Path.Combine(files, "firmware", "M1_Firmware.zip")));
             Assert.Equal(DeploymentClient.returnvalues.NO_UPDATE_AVAILABLE, client.Check_Updates());
+        }
+
+        [Fact]
+        public void UpdateAsync_raises_ConnectionError_when_the_deployment_file_cannot_be_downloaded()
+        {
+            DeploymentClient client = Client(server.Url);
+            ManualResetEvent error = new ManualResetEvent(false);
+            client.ConnectionError += (s, e) => error.Set();
+
+            client.UpdateAsync(false);
+            Assert.True(error.WaitOne(30000));
         }
 
         [Fact]
@@ -83,11 +94,11 @@ namespace BRADEDEX.Tests
         }
 
         [Fact]
-        public void A_self_update_keeps_the_old_file_restarts_and_skips_a_location_outside_the_root()
+        public void A_self_update_keeps_the_old_file_adds_a_new_one_restarts_and_skips_a_location_outside_the_root()
         {
             string outside = Path.GetRandomFileName();
             File.WriteAllText(Path.Combine(program, "BRADEDEX M1 Download.exe"), "old");
-            Publish(Product, Release("BRADEDEX M1 Download.exe", "\\..\\", "new", true), Release(outside, "\\..\\..\\", "outside"));
+            Publish(Product, Release("BRADEDEX M1 Download.exe", "\\..\\", "new", true), Release("notes.txt", "\\..\\", "notes"), Release(outside, "\\..\\..\\", "outside"));
             DeploymentClient client = Client(server.Url);
 
             Assert.Equal(DeploymentClient.returnvalues.UPDATE_AVAILABLE, client.Check_Updates());
@@ -96,6 +107,7 @@ namespace BRADEDEX.Tests
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(program, "BRADEDEX M1 Download.exe")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(program, "BRADEDEX M1 Download.exe_")));
+            Assert.Equal("notes", File.ReadAllText(Path.Combine(program, "notes.txt")));
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(program), outside)));
         }
     }

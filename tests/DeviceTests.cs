@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BRADEDEX.M1;
 using BRADEDEX.Utils.FileHasher;
@@ -112,6 +113,11 @@ namespace BRADEDEX.Tests
             Assert.Equal("", commander.Read_File_String("data.bin"));
             Assert.False(commander.Read_File("data.bin", local));
             Assert.False(commander.Delete_File("data.bin"));
+            // a device with no files, whose directory data never comes
+            File.Delete(OnDevice("M1DE-0001405", "System.txt"));
+            Task<string[]> listing = Task.Run(() => commander.Read_Directory());
+            Assert.True(listing.Wait(30000));
+            Assert.Null(listing.Result);
             // a device that is not there
             Assert.Null(USBCommander.CreateUSBCommander(m1.DevicePathName.Replace("M1DE-0001405", "M1DE-0009999")));
         }
@@ -123,13 +129,16 @@ namespace BRADEDEX.Tests
             File.WriteAllText(image, "firmware");
             BRADEDEX_M1 before42 = program.Plug("M1DE-0001406", software: "0350");
             BRADEDEX_M1 from42 = program.Plug("M1DE-0001407", software: "0420");
+            BRADEDEX_M1 markedFrom42 = program.Plug("M1DE-0001411", software: "0420", testVersion: ".");
 
             Assert.True(before42.UpdateDevice(image));
             Assert.True(from42.UpdateDevice(image));
+            Assert.True(markedFrom42.UpdateDevice(image));
             Assert.True(before42.UpdateDevice(image, true));
 
             Assert.Equal("firmware", File.ReadAllText(OnDevice("M1DE-0001406", "image.pkg")));
             Assert.Equal("firmware", File.ReadAllText(OnDevice("M1DE-0001407", "image_big.pkg")));
+            Assert.Equal("firmware", File.ReadAllText(OnDevice("M1DE-0001411", "image_big.pkg")));
             Assert.Equal("firmware", File.ReadAllText(OnDevice("M1DE-0001406", "image_small.pkg")));
             Assert.False(File.Exists(OnDevice("M1DE-0001406", "image_big.pkg")));
             Assert.False(File.Exists(OnDevice("M1DE-0001407", "image.pkg")));

@@ -50,7 +50,7 @@ namespace BRADEDEX.Tests
             string package = Package(
                 Country("FR", false, Software("04.20", "01.02", "fr.bin")),
                 Country("DE", false, Software("04.20", "01.02", "other_serial.bin"), "M1DE-0000001"),
-                Country("DE", false, Software("04.20", "11.00", "newer_hardware.bin")),
+                Country("DE", false, Software("04.20", "01.03", "newer_hardware.bin")),
                 Country("DE", false, Software("04.20", "01.02", "fits.bin", "corrupt.bin", "missing.bin"), "M1DE-0001408"));
 
             Assert.Equal(new[] { "fits.bin" }, Names(m1.GetDownloadableFiles(package)));

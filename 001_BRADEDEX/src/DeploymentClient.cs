@@ -106,11 +106,16 @@ namespace BRADEDEX
 				//Open xml file
 				tr = new StreamReader(_s_FileRootDirectory + "\\tmp\\deployment.xml");
 
-				//Do deserialization
-				di = (DeploymentInfo)xs.Deserialize(tr);
-
-				//Close file
-				tr.Close();
+				try
+				{
+					//Do deserialization
+					di = (DeploymentInfo)xs.Deserialize(tr);
+				}
+				finally
+				{
+					//Close file
+					tr.Close();
+				}
 
 				//Set required files
 				this._di_RequiredFiles = di;
@@ -304,7 +309,20 @@ namespace BRADEDEX
 			public void Update(bool b_self_update)
 			{
 				//Get all necessary data
-				DeploymentInfo di = Get_DeploymentInfo();
+				DeploymentInfo di;
+				bool b_failed = false;
+				try
+				{
+					di = Get_DeploymentInfo();
+				}
+				catch (Exception)
+				{
+					if (ConnectionError != null)
+					{
+						ConnectionError(this, new EventArgs());
+					}
+					return;
+				}
 
 				//Check if the file is compatible
 				if (di.s_fileversion == "0.1")
@@ -418,9 +436,6 @@ namespace BRADEDEX
 										File.Delete(realRootDirectory + "\\tmp\\" + rf.s_name);
 									}
 
-									//Info progress handler
-									fd.ProgressChanged += new DownloadProgressHandler(fd_ProgressChanged);
-
 									//Download and save file
 									fd.Download(_s_ReleaseServer + "/" + _s_Productname + "/" + rf.s_version + "/" + rf.s_name, realRootDirectory + "\\tmp\\" + rf.s_name);
 
@@ -433,13 +448,17 @@ namespace BRADEDEX
 									else //otherwise backup current file and move new one (don't delete current one)
 									{
 										File.Delete(realRootDirectory + rf.s_location + rf.s_name + "_");
-										File.Move(realRootDirectory + rf.s_location + rf.s_name, realRootDirectory + rf.s_location + rf.s_name + "_");
+										if (File.Exists(realRootDirectory + rf.s_location + rf.s_name))
+										{
+											File.Move(realRootDirectory + rf.s_location + rf.s_name, realRootDirectory + rf.s_location + rf.s_name + "_");
+										}
 										File.Move(realRootDirectory + "\\tmp\\" + rf.s_name, realRootDirectory + rf.s_location + rf.s_name);
 									}
 								}
 								catch (Exception e)
 								{
 									Console.WriteLine("Could not download file " + rf.s_name + " ->" + e.Message);
+									b_failed = true;
 								}
 							}
 							else //File is up to date
@@ -458,8 +477,15 @@ namespace BRADEDEX
 					Console.WriteLine("Could not handle file version " + di.s_fileversion);
 				}
 
-				//Raise event after all updates are done
-				if (UpdateComplete != null)
+				//Raise event after all updates are done, or tell that a file could not be updated
+				if (b_failed)
+				{
+					if (ConnectionError != null)
+					{
+						ConnectionError(this, new EventArgs());
+					}
+				}
+				else if (UpdateComplete != null)
 				{
 					UpdateComplete(this, new EventArgs());
 				}

@@ -95,6 +95,7 @@ namespace BRADEDEX_M1_Download
 			deploymentClient.StartDownloadFile += new DeploymentProgressHandler(deploymentClient_StartDownloadFile);
 			deploymentClient.DownloadStateChanged += new DeploymentProgressHandler(deploymentClient_DownloadStateChanged);
 			deploymentClient.UpdateComplete += new EventHandler(deploymentClient_UpdateComplete);
+			deploymentClient.ConnectionError += new EventHandler(deploymentClient_ConnectionError);
 
 			DeploymentClient.returnvalues result = deploymentClient.Check_Updates();
 			if (result == DeploymentClient.returnvalues.UPDATE_AVAILABLE)
@@ -151,6 +152,11 @@ namespace BRADEDEX_M1_Download
 				BeginInvoke(new MethodInvoker(ShowFirmware));
 		}
 
+		private void deploymentClient_ConnectionError(object sender, EventArgs e)
+		{
+			ShowStatus(DeploymentClient.returnvalues.CONNECTION_ERROR + "  " + deploymentClient.GetDownloadLink());
+		}
+
 		#endregion
 
 		#region Devices
@@ -170,8 +176,13 @@ namespace BRADEDEX_M1_Download
 		{
 			BRADEDEX_M1 selected = SelectedDevice;
 
+			BRADEDEX_M1[] devices;
+			// the searcher's thread adds to the list under this lock
+			lock (deviceBay.AllDevices)
+				devices = deviceBay.AllDevices.ToArray();
+
 			lv_devices.Items.Clear();
-			foreach (BRADEDEX_M1 m1 in deviceBay.AllDevices.ToArray())
+			foreach (BRADEDEX_M1 m1 in devices)
 			{
 				ListViewItem item = new ListViewItem(new string[] { m1.Type, m1.Serialnumber, m1.FirmwareVersion, m1.Hardwareversion, m1.Country });
 				item.Tag = m1;

@@ -27,8 +27,9 @@ namespace BRADEDEX.WinUSB
 
         //command protocol variables
         private byte[] _by_interruptpipe_data = new byte[0];
-        private bool _b_interrupt_received = false;
-        private bool _b_data_received = false;
+        // set by the transfer callbacks on another thread
+        private volatile bool _b_interrupt_received = false;
+        private volatile bool _b_data_received = false;
         private byte[] _by_datapipe_data = new byte[0];
 
         // private so constructor is not accessible outside this class
@@ -263,10 +264,13 @@ namespace BRADEDEX.WinUSB
 
                 if ((_by_interruptpipe_data[0] == 0) && (_by_interruptpipe_data[1] == 0))
                 {
+                    dt_begin = DateTime.Now;
                     ReadDataViaBulkTransfer(4);
-                    while (!_b_data_received)
+                    while (!_b_data_received && !_timeout(dt_begin, TIMEOUT))
                     {
                     }
+                    if (!_b_data_received)
+                        return 0;
 
                     return _by_datapipe_data[3] << 24 |
                            _by_datapipe_data[2] << 16 |
@@ -292,9 +296,7 @@ namespace BRADEDEX.WinUSB
 
             if (content != null)
             {
-                TextWriter tw = new StreamWriter(Destination);
-                tw.Write(Encoding.ASCII.GetString(content));
-                tw.Close();
+                File.WriteAllBytes(Destination, content);
                 return true;
             }
             else
@@ -317,22 +319,30 @@ namespace BRADEDEX.WinUSB
                 while (!_b_interrupt_received && !_timeout(dt_begin, TIMEOUT))
                 {
                 }
+                if (_timeout(dt_begin, TIMEOUT))
+                    return null;
 
                 if ((_by_interruptpipe_data[0] == 0) && (_by_interruptpipe_data[1] == 0))
                 {
+                    dt_begin = DateTime.Now;
                     ReadDataViaBulkTransfer(4);
-                    while (!_b_data_received)
+                    while (!_b_data_received && !_timeout(dt_begin, TIMEOUT))
                     {
                     }
+                    if (!_b_data_received)
+                        return null;
                     Int32 DirectoryBuffersize = _by_datapipe_data[3] << 24 |
                                                _by_datapipe_data[2] << 16 |
                                                _by_datapipe_data[1] << 8 |
                                                _by_datapipe_data[0];
 
+                    dt_begin = DateTime.Now;
                     ReadDataViaBulkTransfer(4);
-                    while (!_b_data_received)
+                    while (!_b_data_received && !_timeout(dt_begin, TIMEOUT))
                     {
                     }
+                    if (!_b_data_received)
+                        return null;
                     Int32 DirectoryCount = _by_datapipe_data[3] << 24 |
                                                _by_datapipe_data[2] << 16 |
                                                _by_datapipe_data[1] << 8 |
@@ -341,11 +351,14 @@ namespace BRADEDEX.WinUSB
                     if (DirectoryBuffersize < 0)
                         return null;
 
+                    dt_begin = DateTime.Now;
                     ReadDataViaBulkTransfer((uint)DirectoryBuffersize);
-                    while (!_b_data_received)
+                    while (!_b_data_received && !_timeout(dt_begin, TIMEOUT))
                     {
                         System.Threading.Thread.Sleep(1);
                     }
+                    if (!_b_data_received)
+                        return null;
 
                     for (int i = 0, pos = 0; pos < DirectoryCount; pos++)
                     {
@@ -407,11 +420,11 @@ namespace BRADEDEX.WinUSB
 
                     f.Read(buffer, 0, (int)f.Length);
 
-                    myWinUsbDevice.SendViaBulkTransfer( ref buffer, (uint)f.Length );
+                    bool success = myWinUsbDevice.SendViaBulkTransfer( ref buffer, (uint)f.Length );
 
                     f.Close();
 
-                    return true;
+                    return success;
                 }
 
                 if ((_by_interruptpipe_data[0] == 0) && (_by_interruptpipe_data[1] == 0x21))

@@ -94,8 +94,8 @@ namespace BRADEDEX.M1
                                     {
                                         double ActualUpdateVersion = System.Convert.ToDouble(country.Software[i].Version.Substring(0, 2))
                                             + System.Convert.ToDouble(country.Software[i].Version.Substring(3, 2)) / 100;
-                                        double ActualUpdateHardwareVersion = System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(0, 1))
-                                            + System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(1, 1)) / 10;
+                                        double ActualUpdateHardwareVersion = System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(0, 2))
+                                            + System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(3, 2)) / 100;
                                         double MinimalifieldSoftwareVersion = 0;
                                         try
                                         {
@@ -292,7 +292,7 @@ namespace BRADEDEX.M1
                 _TestVersion = value;
                 try
                 {
-                    if (value == null)
+                    if (String.IsNullOrEmpty(value) || (value == ".") || (value == ","))
                         this.Version = new Version(this.FirmwareVersion);
                     else
                         this.Version = new Version(this.FirmwareVersion + value.ToCharArray()[0].ToString());

@@ -56,6 +56,7 @@ namespace BRADEDEX.M1
         private void DeviceNode_DeviceNodeChanged(DeviceNode sender, EventArgs e)
         {
             // if it has changed and belongs to ME fire an event:
+            lock (AllInstanceIDs)
             if (AllInstanceIDs.Contains(sender.InstanceID))
                 if (DeviceNodeChanged!=null) 
                     DeviceNodeChanged(sender, null);
@@ -63,13 +64,14 @@ namespace BRADEDEX.M1
 
         /// <summary>
         /// Raised from the searcher's BackgroundWorker, so the lists and the attach events are
-        /// touched off the UI thread.
+        /// touched off the UI thread; the lists are changed under their own locks.
         /// </summary>
         private void deviceSearcher_NewDeviceNodeFound(object sender, EventArgs e, DeviceNode devNode, string devNodeDevicePathName)
         {
             if (sender is DeviceSearcher && sender == deviceSearcher)
             {
-                AllInstanceIDs.Add(devNode.InstanceID);
+                lock (AllInstanceIDs)
+                    AllInstanceIDs.Add(devNode.InstanceID);
 
                 var Commander = USBCommander.CreateUSBCommander(devNodeDevicePathName);
                 // T must declare its own public static CreateDeviceNode(string, string,
@@ -77,7 +79,8 @@ namespace BRADEDEX.M1
                 T createdNode = (T)typeof(T).GetMethod("CreateDeviceNode").Invoke(null, new object[] {
                         devNode.InstanceID, devNode.FriendlyName, Commander});
 
-                AllDevices.Add(createdNode);
+                lock (AllDevices)
+                    AllDevices.Add(createdNode);
                 // Attaching walks up the parents built by the searcher and raises
                 // DeviceNodeAttached, which comes back to DeviceNode_DeviceNodeChanged above.
                 createdNode.AttachDeviceNode();
@@ -99,6 +102,7 @@ namespace BRADEDEX.M1
                 {
                     if (m.WParam.ToInt32() == DeviceManagement.DBT_DEVICEREMOVECOMPLETE)
                     {
+                        lock (AllDevices)
                         foreach (T dev in AllDevices)
                         {
                             if (DeviceManagement.DeviceNameMatch(m, dev.DevicePathName))
@@ -107,7 +111,8 @@ namespace BRADEDEX.M1
                                 // Returning right after the removal keeps the foreach from going
                                 // on over the changed list.
                                 AllDevices.Remove(dev);
-                                AllInstanceIDs.Remove(dev.InstanceID);
+                                lock (AllInstanceIDs)
+                                    AllInstanceIDs.Remove(dev.InstanceID);
                                 return;
                             }
                         }

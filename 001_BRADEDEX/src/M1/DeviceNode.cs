@@ -86,9 +86,13 @@ namespace BRADEDEX.M1
             while (Children.Count > 0)
                 Children[0].DetachDeviceNode();
             
-            Attached = false;
-            if (DeviceNodeDetached != null)
-                DeviceNodeDetached(this, new EventArgs());
+            // The last child's detach may already have detached this node through DetachChild.
+            if (Attached)
+            {
+                Attached = false;
+                if (DeviceNodeDetached != null)
+                    DeviceNodeDetached(this, new EventArgs());
+            }
             
             if (Parent != null)
                 Parent.DetachChild(this);

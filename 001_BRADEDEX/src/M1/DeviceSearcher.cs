@@ -93,7 +93,7 @@ namespace BRADEDEX.M1
                             Marshal.WriteInt32(pDeviceInterfaceDetailData, (IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8);
 
                             pDevData = Marshal.AllocHGlobal(Marshal.SizeOf(new SP_DEVINFO_DATA()));
-                            Marshal.WriteInt32(pDevData, Marshal.SizeOf(DeviceInterfaceData));
+                            Marshal.WriteInt32(pDevData, Marshal.SizeOf(new SP_DEVINFO_DATA()));
 
                             SetupDiGetDeviceInterfaceDetail(hDevInfo,
                                 ref DeviceInterfaceData,
@@ -116,7 +116,11 @@ namespace BRADEDEX.M1
                             // The detail buffer size is reused as the instance ID buffer length.
                             string InstanceID = GetInstanceID(new IntPtr(devdata.DevInst), lenDeviceDetail);
 
-                            if (!InstanceIDLookuptable.Contains(InstanceID))
+                            // The bay removes IDs from the UI thread under the list's lock.
+                            bool known;
+                            lock (InstanceIDLookuptable)
+                                known = InstanceIDLookuptable.Contains(InstanceID);
+                            if (!known)
                             {
                                 // add device to DeviceTree:
                                 string NodeName = GetFriendlyName(InstanceID);
@@ -138,7 +142,8 @@ namespace BRADEDEX.M1
                                         break;
                                     parentdev = devchild;
 
-                                    dtRoot = Marshal.AllocHGlobal(lenDeviceDetail);
+                                    // CM_Get_Device_ID takes the buffer length in characters.
+                                    dtRoot = Marshal.AllocHGlobal(lenDeviceDetail * Marshal.SystemDefaultCharSize);
                                     CM_Get_Device_ID(devchild, dtRoot, lenDeviceDetail, 0);
                                     InstanceID = Marshal.PtrToStringAuto(dtRoot);
                                     Marshal.FreeHGlobal(dtRoot);
@@ -230,13 +235,14 @@ namespace BRADEDEX.M1
                 {
                     FriendlyName = osfname.ToString().Substring(osfname.ToString().LastIndexOf(";") + 1);
                 }
+                rkey.Close();
             }
             return FriendlyName;
         }
 
         private static string GetInstanceID(IntPtr devInst, int bufferSize)
         {
-            IntPtr dtRoot = Marshal.AllocHGlobal(bufferSize);
+            IntPtr dtRoot = Marshal.AllocHGlobal(bufferSize * Marshal.SystemDefaultCharSize);
             CM_Get_Device_ID(devInst, dtRoot, bufferSize, 0);
             string InstanceID = Marshal.PtrToStringAuto(dtRoot);
             Marshal.FreeHGlobal(dtRoot);
@@ -277,7 +283,7 @@ namespace BRADEDEX.M1
             internal int cbSize;
             internal Guid ClassGuid;
             internal int DevInst;
-            internal int Reserved;
+            internal IntPtr Reserved;
         }
 
         [DllImport(@"setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
