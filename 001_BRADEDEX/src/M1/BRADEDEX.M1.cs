@@ -96,10 +96,10 @@ namespace BRADEDEX.M1
                                             + System.Convert.ToDouble(country.Software[i].Version.Substring(3, 2)) / 100;
                                         double ActualUpdateHardwareVersion = System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(0, 2))
                                             + System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(3, 2)) / 100;
-                                        double MinimalifieldSoftwareVersion = 0;
+                                        double MinimumFirmwareVersion = 0;
                                         try
                                         {
-                                            MinimalifieldSoftwareVersion = System.Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(0, 2))
+                                            MinimumFirmwareVersion = System.Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(0, 2))
                                                 + System.Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(3, 2)) / 100;
                                         }
                                         catch { };
@@ -107,7 +107,7 @@ namespace BRADEDEX.M1
                                             Console.WriteLine("No update with this hardware possible!");
                                         else
                                         {
-                                            if (!((ActualFirmwareVersion >= MinimalifieldSoftwareVersion) && (ActualUpdateVersion > ActualFirmwareVersion))
+                                            if (!((ActualFirmwareVersion >= MinimumFirmwareVersion) && (ActualUpdateVersion > ActualFirmwareVersion))
                                                 && ((string.IsNullOrEmpty(TestVersion) == true) || ((TestVersion != " ") && (TestVersion != ".") && (TestVersion != ","))
                                                 && (country == null || (country != null && country.DowngradeAllowed == false)))
                                             )
@@ -164,8 +164,8 @@ namespace BRADEDEX.M1
                                             double ActualUpdateHardwareVersion = System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(0, 1))
                                                 + System.Convert.ToDouble(country.Software[i].Hardwareversion.Substring(1, 1)) / 10;
 
-                                            double MinimalifieldSoftwareVersion = Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(0, 2));
-                                            MinimalifieldSoftwareVersion += (Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(3, 2)) / 100);
+                                            double MinimumFirmwareVersion = Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(0, 2));
+                                            MinimumFirmwareVersion += (Convert.ToDouble(country.Software[i].Firmware[0].MinimumRequiredVersion.Substring(3, 2)) / 100);
 
                                             if (ActualUpdateHardwareVersion > ActualHardwareVersion)
                                                 Console.WriteLine("No update with this hardware possible!");
