@@ -31,7 +31,7 @@ namespace BRADEDEX.M1
 				{
 					int Major = int.Parse(m.Groups[1].Value);
 					DecimalPlaces = int.Parse(m.Groups[2].Value);
-					return Major + (double)DecimalPlaces / Math.Pow(10, (double)m.Groups[2].Value.Length);
+					return Major + DecimalPlaces / Math.Pow(10, m.Groups[2].Value.Length);
 
 				}
 				else
@@ -59,8 +59,7 @@ namespace BRADEDEX.M1
             {
                 if (z.UnCompressFile("index.xml"))
                 {
-                    UpdateInfo.UpdateInfo ui = new UpdateInfo.UpdateInfo();
-                    ui = BRADEDEX.UpdateInfo.UpdateInfo.DeSerialize(_s_tmpdir + "\\index.xml");
+                    UpdateInfo.UpdateInfo ui = BRADEDEX.UpdateInfo.UpdateInfo.DeSerialize(_s_tmpdir + "\\index.xml");
                     Console.WriteLine(String.Format("\nFileversion: {0:d}\t Relesedate: {1:d}", ui.Fileversion, ui.Releasedate));
                     Console.WriteLine("Enthaltene Vesrionen:\n");
 
@@ -295,7 +294,7 @@ namespace BRADEDEX.M1
                     if (String.IsNullOrEmpty(value) || (value == ".") || (value == ","))
                         this.Version = new Version(this.FirmwareVersion);
                     else
-                        this.Version = new Version(this.FirmwareVersion + value.ToCharArray()[0].ToString());
+                        this.Version = new Version(this.FirmwareVersion + value[0].ToString());
                 }
                 catch
                 {
