@@ -130,21 +130,21 @@ namespace BRADEDEX.M1
                                 DeviceNode root = DeviceNode.CreateDeviceNode(InstanceID, NodeName);
                                 DeviceNode CurrNode = root;
 
-                                IntPtr parentdev = new IntPtr(devdata.DevInst);
-                                IntPtr devchild = IntPtr.Zero;
+                                IntPtr currentdev = new IntPtr(devdata.DevInst);
+                                IntPtr parentdev = IntPtr.Zero;
 
                                 bool nodeIsBusy = false;
                                 do
                                 {
                                     // A nonzero result means no parent could be read, as at the
                                     // top of the tree, and ends the walk.
-                                    if (CM_Get_Parent(out devchild, (uint)(int)parentdev, 0) != 0)
+                                    if (CM_Get_Parent(out parentdev, (uint)(int)currentdev, 0) != 0)
                                         break;
-                                    parentdev = devchild;
+                                    currentdev = parentdev;
 
                                     // CM_Get_Device_ID takes the buffer length in characters.
                                     dtRoot = Marshal.AllocHGlobal(lenDeviceDetail * Marshal.SystemDefaultCharSize);
-                                    CM_Get_Device_ID(devchild, dtRoot, lenDeviceDetail, 0);
+                                    CM_Get_Device_ID(parentdev, dtRoot, lenDeviceDetail, 0);
                                     InstanceID = Marshal.PtrToStringAuto(dtRoot);
                                     Marshal.FreeHGlobal(dtRoot);
                                     dtRoot = IntPtr.Zero;
