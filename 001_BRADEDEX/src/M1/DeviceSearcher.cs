@@ -61,7 +61,7 @@ namespace BRADEDEX.M1
                     hDevInfo = SetupDiGetClassDevs(ref guid,
                         IntPtr.Zero,
                         IntPtr.Zero,
-                        (int)(DIGCF_PRESENT | DIGCF_ALLCLASSES | DIGCF_DEVICEINTERFACE));
+                        DIGCF_PRESENT | DIGCF_ALLCLASSES | DIGCF_DEVICEINTERFACE);
                     index = 0;
                     // cbSize must hold the managed struct size before the enumeration call accepts
                     // the struct.
@@ -99,12 +99,8 @@ namespace BRADEDEX.M1
                                 ref DeviceInterfaceData,
                                 pDeviceInterfaceDetailData, lenDeviceDetail, ref lenDeviceDetail, pDevData);
 
-                            IntPtr vDevData = new IntPtr(pDevData.ToInt64());
-
-                            SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
-
-                            devdata = (SP_DEVINFO_DATA)Marshal.PtrToStructure(
-                                vDevData, typeof(SP_DEVINFO_DATA));
+                            SP_DEVINFO_DATA devdata = (SP_DEVINFO_DATA)Marshal.PtrToStructure(
+                                pDevData, typeof(SP_DEVINFO_DATA));
                             Marshal.FreeHGlobal(pDevData);
                             pDevData = IntPtr.Zero;
                             
