@@ -85,9 +85,7 @@ namespace BRADEDEX.WinUSB
                 _by_interruptpipe_data = null;
                 _b_data_received = false;
                 _by_datapipe_data = null;
-                bool retcode = myWinUsbDevice.Do_Control_Write_Transfer(buffer, 0x21, 0, 0x00, 0);
-                if (retcode == true)       return true;
-                else                       return false;
+                return myWinUsbDevice.Do_Control_Write_Transfer(buffer, 0x21, 0, 0x00, 0);
 
             }
             catch (Exception) { throw; }
@@ -126,7 +124,7 @@ namespace BRADEDEX.WinUSB
 	        IAsyncResult ar = null; 
 	        byte[] FromDeviceBuffer = new byte[2];
 	        UInt32 lengthTransferred = 0;
-	        UInt32 desiredTransferSize = Convert.ToUInt32(2);
+	        UInt32 desiredTransferSize = 2;
 	        bool success = false;
 	         	    
 	        try
@@ -134,7 +132,7 @@ namespace BRADEDEX.WinUSB
                 //reset flag to false in case it was set to true in the previous call to the control protocol
                 _b_interrupt_received = false;
 		        ReadFromDeviceDelegate wrkrDelegate = new ReadFromDeviceDelegate(myWinUsbDevice.ReadViaInterruptTransfer);
-                ar = wrkrDelegate.BeginInvoke(Convert.ToByte(myWinUsbDevice.myDevInfo.interruptInPipe), desiredTransferSize, ref FromDeviceBuffer, ref lengthTransferred, ref success, new AsyncCallback(GetReceivedInterruptData), wrkrDelegate);
+                ar = wrkrDelegate.BeginInvoke(myWinUsbDevice.myDevInfo.interruptInPipe, desiredTransferSize, ref FromDeviceBuffer, ref lengthTransferred, ref success, new AsyncCallback(GetReceivedInterruptData), wrkrDelegate);
 	        }
 	        catch (Exception ) { throw; } 
         }
@@ -148,14 +146,14 @@ namespace BRADEDEX.WinUSB
 	        IAsyncResult ar = null; 
 	        byte[] FromDeviceBuffer = new byte[Length];
 	        UInt32 lengthTransferred = 0;
-	        UInt32 desiredTransferSize = Convert.ToUInt32(Length);
+	        UInt32 desiredTransferSize = Length;
 	        bool success = false;
 
             _b_data_received = false;
 	        ReadFromDeviceDelegate wrkrDelegate = new ReadFromDeviceDelegate(myWinUsbDevice.ReadViaBulkTransfer);
             try
             {
-                ar = wrkrDelegate.BeginInvoke(Convert.ToByte(myWinUsbDevice.myDevInfo.bulkInPipe), desiredTransferSize, ref FromDeviceBuffer, ref lengthTransferred, ref success, new AsyncCallback(GetReceivedBulkData), wrkrDelegate);
+                ar = wrkrDelegate.BeginInvoke(myWinUsbDevice.myDevInfo.bulkInPipe, desiredTransferSize, ref FromDeviceBuffer, ref lengthTransferred, ref success, new AsyncCallback(GetReceivedBulkData), wrkrDelegate);
             }
             catch (Exception ) { throw; } 
         }
@@ -186,7 +184,7 @@ namespace BRADEDEX.WinUSB
         private byte[] _Read_File(string Filename)
         {
             //get file size
-            int Length = (int)Get_File_Info(Filename);
+            int Length = Get_File_Info(Filename);
             DateTime dt_begin;
 
             if (Length > 0)
