@@ -75,19 +75,18 @@ namespace BRADEDEX.WinUSB {
 		}
 		public bool Get_File_Info(ref uint dwBuffSize, ref byte[] buffer,
 			ref byte[] pSetupPacket, string filename) {
-			String str = filename;
 			_Type		= 0x21;
 			_Request	= 0x00;
 			_wValue		= 0x00;
 			_wIndex		= 0;
-			_wLength	= (uint)(str.Length + 2);
-			_Data		= new byte[str.Length + 2];
+			_wLength	= (uint)(filename.Length + 2);
+			_Data		= new byte[filename.Length + 2];
 
 			_Data[0] = 0x03; // command
 			// The length byte keeps only the low 8 bits, and each character keeps only its low
 			// byte. A name carries through unchanged only if it has at most 255 single-byte
 			// characters.
-			_Data[1] = (byte)str.Length; // text length
+			_Data[1] = (byte)filename.Length; // text length
 
 			for(int i=0;i<filename.Length;i++)
 				_Data[i+2]= (byte)filename[i]; // Filename
@@ -96,16 +95,15 @@ namespace BRADEDEX.WinUSB {
 		}
 		public bool Read_File(ref uint dwBuffSize, ref byte[] buffer,
 			ref byte[] pSetupPacket, string filename) {
-			String str = filename;
 			_Type		= 0x21;
 			_Request	= 0x00;
 			_wValue		= 0x00;
 			_wIndex		= 0;
-			_wLength	= (uint)(str.Length + 2);
-			_Data		= new byte[str.Length + 2];
+			_wLength	= (uint)(filename.Length + 2);
+			_Data		= new byte[filename.Length + 2];
 
 			_Data[0] = 0x01; // command
-			_Data[1] = (byte)str.Length; // text length
+			_Data[1] = (byte)filename.Length; // text length
 
 			for(int i=0;i<filename.Length;i++)
 				_Data[i+2]= (byte)filename[i]; // Filename
@@ -117,15 +115,14 @@ namespace BRADEDEX.WinUSB {
 			// FileInfo.Length throws if fileSource does not exist, so no packet is built for a
 			// missing source.
 			FileInfo fi = new FileInfo(fileSource);
-			String str = filename;
 			_Type		= 0x21;
 			_Request	= 0x00;
 			_wValue		= 0x00;
 			_wIndex		= 0;
 			// The header is the command byte, four size bytes and the name length, followed by the
 			// name.
-			_wLength	= (uint)(str.Length + 6);
-			_Data		= new byte[str.Length + 6];
+			_wLength	= (uint)(filename.Length + 6);
+			_Data		= new byte[filename.Length + 6];
 
 			_Data[0] = 0x02; // command
 
@@ -135,7 +132,7 @@ namespace BRADEDEX.WinUSB {
 			_Data[2] = (byte)(fi.Length >> 8);
 			_Data[3] = (byte)(fi.Length >> 16);
 			_Data[4] = (byte)(fi.Length >> 24);
-			_Data[5] = (byte)str.Length; // text length
+			_Data[5] = (byte)filename.Length; // text length
 
 			for(int i=0;i<filename.Length;i++)
 				_Data[i+6]= (byte)filename[i]; // Filename
@@ -144,16 +141,15 @@ namespace BRADEDEX.WinUSB {
 		}
 		public bool Delete_File(ref uint dwBuffSize, ref byte[] buffer,
 			ref byte[] pSetupPacket, string filename) {
-			String str = filename;
 			_Type		= 0x21;
 			_Request	= 0x00;
 			_wValue		= 0x00;
 			_wIndex		= 0;
-			_wLength	= (uint)(str.Length + 2);
-			_Data		= new byte[str.Length + 2];
+			_wLength	= (uint)(filename.Length + 2);
+			_Data		= new byte[filename.Length + 2];
 
 			_Data[0] = 0x06; // command
-			_Data[1] = (byte)str.Length; // text length
+			_Data[1] = (byte)filename.Length; // text length
 
 			for(int i=0;i<filename.Length;i++)
 				_Data[i+2]= (byte)filename[i]; // Filename
