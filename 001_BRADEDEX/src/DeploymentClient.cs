@@ -135,7 +135,7 @@ namespace BRADEDEX
 				try
 				{
 					//Get MD5 of local file
-					string s_md5 = FileHasher.GetMD5Hash(s_FileName).ToString().ToUpper();
+					string s_md5 = FileHasher.GetMD5Hash(s_FileName).ToUpper();
 
 					//Echo MD5 to console
 					Console.WriteLine("Md5 of " + s_FileName + " is: " + s_md5);
@@ -600,12 +600,10 @@ namespace BRADEDEX
 				{
 					//Break if stream is empty
 					if (value == null) return;
-					//Tmp array
-					RequiredFiles[] items = (RequiredFiles[])value;
 					//Clear all current elements
 					this.listData.Clear();
 					//Loop through all required files
-					foreach (RequiredFiles rf in items)
+					foreach (RequiredFiles rf in value)
 					{
 						//Add different switches
 						this.listData.Add(rf);
